@@ -157,6 +157,7 @@ namespace Sdp
 		public StatusBox (StatusLocation location)
 		{
 			m_label.SetAlignment (1.0f, 0.5f);
+			m_label.SetPadding (4, 0);
 			PackEnd (m_label, false, false, 2);
 		}
 
