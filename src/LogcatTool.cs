@@ -752,6 +752,13 @@ namespace Logcat
 						return false;
 					return true;
 					}
+				} else if (m_selectedLoggingLevel == LoggingLevel.assert) {
+					if (logText.Contains (filterText)) {
+						if (loggingPriority == "v" || loggingPriority == "d" ||
+							loggingPriority == "i" || loggingPriority == "w" || loggingPriority == "e")
+							return false;
+						return true;
+					}
 				}
 				
 			}

@@ -170,7 +170,7 @@ namespace Logcat.Tests
 			Append ("VDIWEFA".Select (c => Line (c + "", "message " + c)).ToArray ());
 			Pump (() => Rows ().Count == 7);
 			ComboBox comboBox = Find<ComboBox> ();
-			string[] kept = { "VDIWEFA", "DIWEFA", "IWEFA", "WEFA", "EFA" };
+			string[] kept = { "VDIWEFA", "DIWEFA", "IWEFA", "WEFA", "EFA", "FA" };
 			for (int level = 0; level < kept.Length; level++) {
 				comboBox.Active = level;
 				Assert.Equal (kept [level], Levels ());
