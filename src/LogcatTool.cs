@@ -200,10 +200,10 @@ namespace Logcat
 				if (process.Start () == true) {
 					if (outputBytes > 0) {
 						char[] charBuffer = new char[outputBytes];
-						// Reads at most outputBytes characters in one call. The string always has
-						// length outputBytes, and any slots not filled stay '\0'.
-						process.StandardOutput.Read (charBuffer, 0, outputBytes);
-						output = new string (charBuffer);
+						// Reads until outputBytes characters or the end of the output. The string
+						// holds only the characters read.
+						int charsRead = process.StandardOutput.ReadBlock (charBuffer, 0, outputBytes);
+						output = new string (charBuffer, 0, charsRead);
 					}
 					// Returns true only if adb exits within PROCESS_TIMEOUT_DEFAULT. A failure to
 					// start adb returns false instead of throwing.

@@ -247,7 +247,7 @@ namespace Logcat.Tests
 			Append (Line ("I", "one"), Line ("E", "two"));
 			string output;
 			Assert.True (LogcatTool.ADBCommand ("-s emulator-5554 logcat -d", out output, 4096));
-			Assert.Equal (File.ReadAllText (m_log), output.TrimEnd ('\0'));
+			Assert.Equal (Line ("I", "one") + "\n" + Line ("E", "two") + "\n", output);
 
 			string path = Environment.GetEnvironmentVariable ("PATH");
 			Environment.SetEnvironmentVariable ("PATH", Path.GetTempPath () + "no-adb");
