@@ -97,7 +97,7 @@ namespace Sdp
 		/// </summary>
 		public Process GetProcessByID (uint id)
 		{
-			if (m_device == null || id > int.MaxValue)
+			if (m_device == null)
 				return null;
 			try {
 				return new Process (System.Diagnostics.Process.GetProcessById ((int)id).ProcessName);
@@ -151,7 +151,6 @@ namespace Sdp
 	public class StatusBox : Gtk.VBox
 	{
 		Gtk.Label m_label = new Gtk.Label ();
-		Gtk.Widget m_widget;
 		int m_statusCount;
 
 		public StatusBox (StatusLocation location)
@@ -163,16 +162,9 @@ namespace Sdp
 
 		public Gtk.Widget Widget
 		{
-			get
-			{
-				return m_widget;
-			}
 			set
 			{
-				if (m_widget != null)
-					Remove (m_widget);
-				m_widget = value;
-				PackStart (m_widget, true, true, 0);
+				PackStart (value, true, true, 0);
 			}
 		}
 
