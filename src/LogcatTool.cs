@@ -123,6 +123,8 @@ namespace Logcat
 				System.Diagnostics.Process process = new System.Diagnostics.Process ();
 				process.StartInfo = startInfo;
 				process.Start ();
+				// Releases the handle without waiting; adb goes on clearing the log.
+				process.Close ();
 			}
 		}
 
@@ -139,6 +141,7 @@ namespace Logcat
 					m_logCatProcess.Kill ();
 					m_logCatProcess.WaitForExit ();
 				}
+				m_logCatProcess.Close ();
 				m_logCatProcess = null;
 
 				if (m_pollThread != null) {
@@ -209,19 +212,22 @@ namespace Logcat
 					// start adb returns false instead of throwing.
 					if (process.WaitForExit (PROCESS_TIMEOUT_DEFAULT)) {
 						retValue = true;
-						process.Close ();
 					}
 				}
 			} catch (System.ComponentModel.Win32Exception) {
 				retValue = false;
+			} finally {
+				process.Close ();
 			}
 			return retValue;
 		}
 
 		void m_view_WindowClosed (object o, EventArgs e)
 		{
-			// Setting m_view to null also ends the poll thread loop. The next Launch then builds a
-			// new window.
+			// Stops adb logcat and joins the poll thread before m_view becomes null, so no lines
+			// pile up in the buffer while the window is closed. The next Launch then builds a new
+			// window and starts logcat again if a device is connected.
+			StopLogcat ();
 			m_view.WindowClosed -= new EventHandler (m_view_WindowClosed);
 			m_view = null;
 		}
@@ -685,7 +691,11 @@ namespace Logcat
 									Gtk.CellRendererText cellText = 
 										renderer as Gtk.CellRendererText;
 									if (cellText != null && cellText.Text != null) {
-										perfRow += cellText.Text;
+										// A text with a comma or a quote is quoted, so it stays one field.
+										if (cellText.Text.IndexOfAny (new char[] { ',', '"' }) >= 0)
+											perfRow += "\"" + cellText.Text.Replace ("\"", "\"\"") + "\"";
+										else
+											perfRow += cellText.Text;
 									}
 								}
 							}

@@ -97,6 +97,20 @@ namespace Logcat.Tests
 			return rows;
 		}
 
+		/// <summary>
+		/// Whether an adb logcat of the stand-in device follows the given log.
+		/// </summary>
+		static bool Following (string log)
+		{
+			return Directory.GetDirectories ("/proc").Any (dir => {
+				try {
+					return File.ReadAllText (dir + "/cmdline").Contains (log);
+				} catch (Exception) {
+					return false;
+				}
+			});
+		}
+
 		static string Levels ()
 		{
 			return string.Concat (Rows ().Select (r => r [0]));
@@ -161,6 +175,12 @@ namespace Logcat.Tests
 			Pump (() => false, 1500);
 			Assert.Equal ("before", Rows ().Single () [6]);
 			Assert.Equal ("Please connect to a device to use Logcat", Status ());
+
+			// Closing the window while connected stops adb logcat too.
+			SdpApp.ConnectionManager.Connect (new Device ("emulator-5554"));
+			Pump (() => Following (m_log));
+			LogcatWindow ().Destroy ();
+			Assert.False (Following (m_log));
 		}
 
 		[Fact]
