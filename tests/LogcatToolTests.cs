@@ -179,6 +179,7 @@ namespace Logcat.Tests
 			// Closing the window while connected stops adb logcat too.
 			SdpApp.ConnectionManager.Connect (new Device ("emulator-5554"));
 			Pump (() => Following (m_log));
+			Assert.True (Following (m_log));
 			LogcatWindow ().Destroy ();
 			Assert.False (Following (m_log));
 		}
