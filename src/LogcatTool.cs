@@ -470,13 +470,13 @@ namespace Logcat
 			m_comboBoxLoggingLevel.Active = 0;
 			Gtk.Image image = new Gtk.Image ();
 			image.Pixbuf = Gdk.Pixbuf.LoadFromResource ("Logcat.Resources.save-as_fff.png");
-			ToolButton saveButton = new ToolButton ((Widget)image, "");
+			ToolButton saveButton = new ToolButton (image, "");
 			saveButton.TooltipText = "Save";
 			saveButton.Clicked += new EventHandler (saveButton_Clicked);
 			AddToolItem (saveButton, toolbar);
 			image = new Gtk.Image ();
 			image.Pixbuf = Gdk.Pixbuf.LoadFromResource ("Logcat.Resources.delete_fff.png");
-			ToolButton toolButton = new ToolButton ((Widget)image, "");
+			ToolButton toolButton = new ToolButton (image, "");
 			toolButton.TooltipText = "Clear";
 			toolButton.Clicked += new EventHandler (clearButton_Clicked);
 			AddToolItem (toolButton, toolbar);
